@@ -178,8 +178,8 @@ namespace QRCodeEncoder
                 var qrEncoder = new QrEncoder(Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.H);
                 QrCode qrCode;
 
-                // When encoding fails, no file is written, but the new path is still cached and
-                // published.
+                // When encoding fails, no file is written and nothing is cached or published, so
+                // the previous path stays.
                 if (qrEncoder.TryEncode(originalUrl, out qrCode))
                 {
                     // Five pixels per module with two quiet modules per side, so a 21-module
@@ -196,6 +196,10 @@ namespace QRCodeEncoder
                     System.IO.FileStream stream = new System.IO.FileStream(strFilePath, System.IO.FileMode.OpenOrCreate);
                     renderer.WriteToStream(qrCode.Matrix, Gma.QrCodeNet.Encoding.Windows.Render.ImageFormatEnum.PNG, stream);
                     stream.Close();
+                }
+                else
+                {
+                    return;
                 }
 
                 lock (_loker)
