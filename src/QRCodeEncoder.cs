@@ -80,7 +80,7 @@ namespace QRCodeEncoder
             }
         }
 
-        private object _loker = new object(); 
+        private static object _loker = new object(); 
 
         #endregion
 
@@ -108,14 +108,15 @@ namespace QRCodeEncoder
         /// </summary>
         private void m_RequestTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // Cleared before encoding, so an edit made while the encode runs restarts the timer.
+            m_bTimerStarted = false;
             if (!String.IsNullOrEmpty(m_strURLToEncode))
                 EncodeURL(m_strURLToEncode, false, false);
-            m_bTimerStarted = false;
         }
 
         /// <summary>
-        /// Static, so every instance shares it. Keyed by the current TextToEncode, not by the Url
-        /// argument, and maps it to the PNG path made for that text.
+        /// Static, so every instance shares it, guarded by the static _loker. Keyed by the text that
+        /// is encoded, and maps it to the PNG path made for that text.
         /// </summary>
         private static Dictionary<string, string> _cacheMap = new Dictionary<string, string>();
         private void EncodeURL(string Url, bool UrlFormat = true, bool ShortenUrl = true)
@@ -171,7 +172,13 @@ namespace QRCodeEncoder
                 }
             }
 
-            if (!_cacheMap.ContainsKey(TextToEncode))
+            string strCachedPath;
+            lock (_loker)
+            {
+                _cacheMap.TryGetValue(originalUrl, out strCachedPath);
+            }
+
+            if (strCachedPath == null)
             {
                 strFilePath = Path.Combine(m_strTempFolder, System.Guid.NewGuid() + ".png");
 
@@ -206,15 +213,15 @@ namespace QRCodeEncoder
                 {
                     // Checked again under the lock so that when two encodes of the same text race,
                     // the first stored path is kept.
-                    if (!_cacheMap.ContainsKey(TextToEncode))
+                    if (!_cacheMap.ContainsKey(originalUrl))
                     {
-                        _cacheMap.Add(TextToEncode, strFilePath);
+                        _cacheMap.Add(originalUrl, strFilePath);
                     }
                 }
             }
             else
             {
-                strFilePath = _cacheMap[TextToEncode];
+                strFilePath = strCachedPath;
             }
 
             this.GeneratedQRCodePath = strFilePath;
