@@ -80,7 +80,7 @@ namespace QRCodeEncoder
             }
         }
 
-        private static object _loker = new object(); 
+        private static object _locker = new object(); 
 
         #endregion
 
@@ -115,7 +115,7 @@ namespace QRCodeEncoder
         }
 
         /// <summary>
-        /// Static, so every instance shares it, guarded by the static _loker. Keyed by the text that
+        /// Static, so every instance shares it, guarded by the static _locker. Keyed by the text that
         /// is encoded, and maps it to the PNG path made for that text.
         /// </summary>
         private static Dictionary<string, string> _cacheMap = new Dictionary<string, string>();
@@ -173,7 +173,7 @@ namespace QRCodeEncoder
             }
 
             string strCachedPath;
-            lock (_loker)
+            lock (_locker)
             {
                 _cacheMap.TryGetValue(originalUrl, out strCachedPath);
             }
@@ -209,7 +209,7 @@ namespace QRCodeEncoder
                     return;
                 }
 
-                lock (_loker)
+                lock (_locker)
                 {
                     // Checked again under the lock so that when two encodes of the same text race,
                     // the first stored path is kept.
@@ -244,7 +244,7 @@ namespace QRCodeEncoder
                         {
                             file.Delete();
                             KeyValuePair<string, string> kv;
-                            lock (_loker)
+                            lock (_locker)
                             {
                                 kv = _cacheMap.FirstOrDefault(kvInner => kvInner.Value == file.FullName);
                                 _cacheMap.Remove(kv.Key); 
