@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Timers;
 using System.Threading.Tasks;
 using Gma.QrCodeNet.Encoding;
@@ -148,7 +147,7 @@ namespace QRCodeEncoder
                     }
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -250,7 +249,7 @@ namespace QRCodeEncoder
                                 _cacheMap.Remove(kv.Key); 
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                         }
                     }
