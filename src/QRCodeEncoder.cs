@@ -24,7 +24,7 @@ namespace QRCodeEncoder
 
         #endregion
 
-        #region Constructor
+        #region Events
 
         public event PropertyChangedEventHandler PropertyChanged;
 
